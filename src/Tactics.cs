@@ -301,7 +301,7 @@ internal static class Tactics
         {
             zdo.Set(RockReady, Later(now, Config.Rock.Cooldown.Value));
         }
-        else if (Config.Lunge.Amount > 0f && IsMelee(attack) && Grounded(actor) && state.Family is not (Family.None or Family.Drake)
+        else if (Config.Lunge.Amount > 0f && IsMelee(attack) && Grounded(actor) && state.Family is not (Family.Other or Family.Drake)
             && now >= zdo.GetLong(LungeReady) && distance > range + 0.4f && distance <= range + 2.5f * Config.Lunge.Amount * climate.Pressure && TryRoute(state, actor.transform.position + direction * (distance - range + 0.3f)))
         {
             zdo.Set(LungeReady, Later(now, Config.Lunge.Cooldown.Value));
@@ -554,7 +554,7 @@ internal static class Tactics
     /// </summary>
     private static void JoinHunt(State state, Climate climate)
     {
-        if (state.Family == Family.None || Time.time < state.PackAt) return;
+        if (state.Family == Family.Other || Time.time < state.PackAt) return;
         state.PackAt = Time.time + 2f;
         var radius = 15f + 10f * climate.Hunt;
         var actorPosition = state.Actor.transform.position;

@@ -46,7 +46,8 @@ public static class Game
     public static void Start(double netTime)
     {
         Stop();
-        Time.time = 0;
+        // The world is entered a while after the game itself started its clock.
+        Time.time = 100;
         var main = new GameObject("_GameMain");
         main.AddComponent<ZNet>().m_netTime = netTime;
         var scene = main.AddComponent<ZNetScene>();

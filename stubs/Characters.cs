@@ -261,10 +261,13 @@ public sealed class Player : Humanoid
     public override bool InGhostMode() => m_ghostMode;
     public override bool IsDebugFlying() => m_debugFly;
 
+    /// <summary>
+    /// The bow draw updates before the attack, so a heavy windup's published aim stands for the frame.
+    /// </summary>
     protected override void CustomFixedUpdate(float dt)
     {
-        base.CustomFixedUpdate(dt);
         UpdateAttackBowDraw(GetCurrentWeapon(), dt);
+        base.CustomFixedUpdate(dt);
     }
 
     /// <summary>

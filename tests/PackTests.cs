@@ -19,11 +19,14 @@ public class PackTests : Scene
         Load(Noon);
         var owned = Draugr(0, 14);
         var remote = Draugr(1, 14.5f, Game.RemotePeer);
+        var idle = Draugr(-1, 14);
+        AI(idle).m_viewRange = 0;
         var crier = Draugr(0, 12);
 
         Game.Step(0.05f);
 
         Assert.Contains("Draugr: special: war cry (2 allies)", Log.ToString());
+        Assert.Equal(0, Zdo(idle).GetLong(Tactics.CryUntil));
         var until = Zdo(crier).GetLong(Tactics.CryUntil);
         Assert.True(until > Tactics.Now);
         Assert.Equal(until, Zdo(owned).GetLong(Tactics.CryUntil));
@@ -45,7 +48,9 @@ public class PackTests : Scene
         var crier = Draugr(0, 12);
         Game.Step(0.05f);
 
-        Draugr(1, 12);
+        // The ally holds its ground beyond crying distance, so only the crier could cry.
+        var ally = Draugr(1, 14);
+        ally.m_runSpeed = ally.m_walkSpeed = 0;
         Game.Run(1);
 
         Assert.Equal(0, Count(crier, "cry"));

@@ -31,7 +31,11 @@ public class TacticsTests : Scene
         Assert.Equal(Move.Dodge, Manoeuvre(draugr));
         Assert.Equal(-2.5f, Zdo(draugr).GetVec3(Tactics.Key("move_point"), Vector3.zero).x, 2);
         Assert.Contains("Draugr: dodge: drawn bow", Log.ToString());
-        Game.Run(3);
+        for (var frame = 0; frame < 60; frame++)
+        {
+            Player.SetLookDir(draugr.transform.position - Player.transform.position);
+            Game.Step(0.05f);
+        }
         Assert.Equal(1, Count(draugr, "dodge"));
     }
 
@@ -94,7 +98,7 @@ public class TacticsTests : Scene
     {
         Load(Noon);
         var draugr = Creature("Draugr", new Vector3(0, 0, 2));
-        Rolls(0.3f);
+        Rolls(0.3f, 0.3f, 0.3f);
 
         Game.Run(5);
 
@@ -114,8 +118,9 @@ public class TacticsTests : Scene
         Game.Step(0.05f);
 
         Assert.Equal(Move.Stalk, Manoeuvre(draugr));
-        Assert.False(Field<bool>(draugr, "m_run"));
         Assert.Equal(1, Count(draugr, "ambush"));
+        Game.Step(0.05f);
+        Assert.False(Field<bool>(draugr, "m_run"));
         Game.Run(1);
         Assert.True(AI(draugr).IsAlerted());
         Assert.Contains("Draugr: night ambush: burst", Log.ToString());

@@ -17,13 +17,14 @@ public class WiresTests : Scene
     {
         Load(Noon, typeof(WiresPlugin));
         var greydwarf = Creature("Greydwarf", new Vector3(0, 0, 1.5f), faction: Faction.ForestMonsters);
-
-        Hit(greydwarf, 20);
+        var person = Person(greydwarf);
 
         Assert.Contains("WiresAI=0.3.5, body neutral / mind retained", Log.ToString());
-        var person = Person(greydwarf);
         Assert.Equal(new[] { 1f, 1f, 1f }, person.Axis);
         Assert.Equal((1f, 1f, 1f), (person.Size, person.AnimSpeed, person.Sight));
+        // Even a body that grew later no longer scales the hits.
+        person.Size = 2;
+        Hit(greydwarf, 20);
         Assert.Equal((80f, 100f), (greydwarf.GetHealth(), greydwarf.GetMaxHealth()));
     }
 

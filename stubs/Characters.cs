@@ -67,7 +67,7 @@ public class Character : MonoBehaviour
         if (this is Humanoid humanoid && IsBlocking() && attacker) humanoid.BlockAttack(hit, attacker);
         var damage = hit.GetTotalDamage();
         if (damage <= 0) return;
-        health -= damage;
+        health = System.Math.Max(0, health - damage);
         if (GetBaseAI() is { } ai) ai.OnDamaged(attacker);
     }
 

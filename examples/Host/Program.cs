@@ -5,11 +5,14 @@ using UnityEngine;
 
 Game.Start(netTime: 1200 * 10 + 600);
 Chainloader.Load(typeof(Jotunn.Main), typeof(MinoLor.Plugin));
-Chainloader.PluginInfos["calvetro.minolor"].Instance.Config.TryGetEntry("Debug", "Log decisions", out BepInEx.Configuration.ConfigEntry<bool> trace);
+// The user turns on "Log decisions" in the settings.
+Chainloader.PluginInfos["calvetro.minolor"].Instance.Config
+    .TryGetEntry("Debug", "Log decisions", out BepInEx.Configuration.ConfigEntry<bool> trace);
 trace.Value = true;
 
 var player = Game.Spawn<Player>("Player", Vector3.zero, Faction.Players,
     Game.Item("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 40, 2));
+player.SetMaxHealth(500);
 Game.Spawn<Humanoid>("Draugr", new Vector3(0, 0, 12), Faction.Undead,
     Game.Item("draugr_sword", ItemDrop.ItemData.ItemType.OneHandedWeapon, 30, 2));
 Game.Spawn<Humanoid>("Draugr", new Vector3(2, 0, 13), Faction.Undead,
@@ -31,5 +34,5 @@ for (var frame = 0; frame < 400; frame++)
             player.StartAttack(creature, frame % 3 == 0);
         }
 }
-System.Console.WriteLine($"After 20 s the player has {player.GetHealth():0} health.");
+System.Console.WriteLine($"After 20 s the player has {player.GetHealth():0} of {player.GetMaxHealth():0} health.");
 Chainloader.Unload();

@@ -137,8 +137,6 @@ namespace BepInEx.Configuration
     {
         T value;
 
-        public T DefaultValue { get; internal set; }
-
         public T Value
         {
             get => value;
@@ -156,7 +154,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             if (TryGetEntry(section, key, out ConfigEntry<T> existing)) return existing;
-            var entry = new ConfigEntry<T> { Description = configDescription, DefaultValue = defaultValue };
+            var entry = new ConfigEntry<T> { Description = configDescription };
             entry.Value = defaultValue;
             entries[(section, key)] = entry;
             return entry;

@@ -183,7 +183,6 @@ public class Humanoid : Character
     public float GetTimeSinceLastAttack() => timeSinceLastAttack;
     public override bool InAttack() => m_currentAttack != null;
     public bool IsDrawingBow() => m_attackDrawTime > 0;
-    public void SetBlocking(bool blocking) => m_blocking = blocking;
 
     /// <summary>
     /// Starts a copy of the current weapon's attack on the target; UpdateAttack lands it halfway

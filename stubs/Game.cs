@@ -84,7 +84,6 @@ public static class Game
     /// </summary>
     public static void Step(float dt)
     {
-        Time.deltaTime = dt;
         Time.time += dt;
         ZNet.instance.m_netTime += dt;
         foreach (var character in Character.GetAllCharacters().ToArray())

@@ -214,7 +214,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; set; }
-        public static float deltaTime { get; set; }
     }
 
     public sealed class Animator : Behaviour

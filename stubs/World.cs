@@ -22,7 +22,6 @@ public readonly struct ZDOID(long userID, uint id) : IEquatable<ZDOID>
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => $"{UserID}:{ID}";
 }
 
 /// <summary>

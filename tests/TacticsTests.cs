@@ -108,16 +108,24 @@ public class TacticsTests : Scene
         Assert.True(Count(draugr, "attack") >= 2);
     }
 
-    [Fact]
-    public void AtNightACreatureStalksATargetFacingAwayThenBurstsIntoARush()
+    /// <summary>
+    /// At night, an unalerted draugr 8 m behind the player, after its first update.
+    /// </summary>
+    Humanoid Stalker()
     {
         Load(Night);
         var draugr = Creature("Draugr", new Vector3(0, 0, -8));
         AI(draugr).m_alertRange = 3;
-
         Game.Step(0.05f);
-
         Assert.Equal(Move.Stalk, Manoeuvre(draugr));
+        return draugr;
+    }
+
+    [Fact]
+    public void AtNightACreatureStalksATargetFacingAwayThenBurstsIntoARush()
+    {
+        var draugr = Stalker();
+
         Assert.Equal(1, Count(draugr, "ambush"));
         Game.Step(0.05f);
         Assert.False(Field<bool>(draugr, "m_run"));
@@ -129,11 +137,7 @@ public class TacticsTests : Scene
     [Fact]
     public void AManoeuvreEndsWhenItsTargetChanges()
     {
-        Load(Night);
-        var draugr = Creature("Draugr", new Vector3(0, 0, -8));
-        AI(draugr).m_alertRange = 3;
-        Game.Step(0.05f);
-        Assert.Equal(Move.Stalk, Manoeuvre(draugr));
+        var draugr = Stalker();
 
         SetTarget(AI(draugr), Game.Spawn<Player>("Player", new Vector3(0, 0, -12), Faction.Players));
         Game.Step(0.05f);

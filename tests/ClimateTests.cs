@@ -100,6 +100,19 @@ public class ClimateTests : Scene
         Assert.Equal(SeasonPhase.Winter, Climate.Read(Family.Draugr).Season);
     }
 
+    [BepInEx.BepInPlugin(Plugin.Seasons, "Seasons", "0.1.0")]
+    public sealed class SeasonsWithoutApi : BepInEx.BaseUnityPlugin { }
+
+    [Fact]
+    public void ASeasonsAddOnWithoutItsApiIsReportedUnavailable()
+    {
+        Load(Summer + 600, typeof(SeasonsWithoutApi));
+
+        Assert.Contains("[Warning:   MinoLor] Seasons installed but its current-season API was not found", Log.ToString());
+        Assert.Contains("season=1 (unavailable)", Log.ToString());
+        Assert.Equal(SeasonPhase.Unknown, Climate.Read(Family.Draugr).Season);
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

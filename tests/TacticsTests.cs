@@ -135,6 +135,18 @@ public class TacticsTests : Scene
     }
 
     [Fact]
+    public void ByDayTheSameCreatureSeesItsTargetButDoesNotStalk()
+    {
+        Load(Noon);
+        var draugr = Creature("Draugr", new Vector3(0, 0, -8));
+        AI(draugr).m_alertRange = 3;
+        Game.Step(0.05f);
+
+        Assert.Equal(Player, AI(draugr).GetTargetCreature());
+        Assert.Equal(Move.None, Manoeuvre(draugr));
+    }
+
+    [Fact]
     public void AManoeuvreEndsWhenItsTargetChanges()
     {
         var draugr = Stalker();

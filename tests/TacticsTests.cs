@@ -109,15 +109,14 @@ public class TacticsTests : Scene
     }
 
     /// <summary>
-    /// At night, an unalerted draugr 8 m behind the player, after its first update.
+    /// At the given time, an unalerted draugr 8 m behind the player, after its first update.
     /// </summary>
-    Humanoid Stalker()
+    Humanoid Stalker(double time = Night)
     {
-        Load(Night);
+        Load(time);
         var draugr = Creature("Draugr", new Vector3(0, 0, -8));
         AI(draugr).m_alertRange = 3;
         Game.Step(0.05f);
-        Assert.Equal(Move.Stalk, Manoeuvre(draugr));
         return draugr;
     }
 
@@ -126,6 +125,7 @@ public class TacticsTests : Scene
     {
         var draugr = Stalker();
 
+        Assert.Equal(Move.Stalk, Manoeuvre(draugr));
         Assert.Equal(1, Count(draugr, "ambush"));
         Game.Step(0.05f);
         Assert.False(Field<bool>(draugr, "m_run"));
@@ -137,10 +137,7 @@ public class TacticsTests : Scene
     [Fact]
     public void ByDayTheSameCreatureSeesItsTargetButDoesNotStalk()
     {
-        Load(Noon);
-        var draugr = Creature("Draugr", new Vector3(0, 0, -8));
-        AI(draugr).m_alertRange = 3;
-        Game.Step(0.05f);
+        var draugr = Stalker(Noon);
 
         Assert.Equal(Player, AI(draugr).GetTargetCreature());
         Assert.Equal(Move.None, Manoeuvre(draugr));
@@ -150,6 +147,7 @@ public class TacticsTests : Scene
     public void AManoeuvreEndsWhenItsTargetChanges()
     {
         var draugr = Stalker();
+        Assert.Equal(Move.Stalk, Manoeuvre(draugr));
 
         SetTarget(AI(draugr), Game.Spawn<Player>("Player", new Vector3(0, 0, -12), Faction.Players));
         Game.Step(0.05f);

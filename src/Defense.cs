@@ -162,7 +162,7 @@ namespace MinoLor
                     // A parry needs a perfect-block effect to play, so a creature without one
                     // borrows the attacking player's effect until the finalizer restores the
                     // original.
-                    actor.m_perfectBlockEffect = ((Humanoid)player).m_perfectBlockEffect;
+                    actor.m_perfectBlockEffect = player.m_perfectBlockEffect;
                 }
                 zdo.Set(Ready, Later(now, Config.Guard.Cooldown.Value));
                 __state = windowState;
@@ -230,7 +230,7 @@ namespace MinoLor
                 // creature is staggering, the guard counts as broken. Otherwise a timed window
                 // counts as a parry and an untimed one as a plain block.
                 var message = __state <= hit.GetTotalBlockableDamage() ||
-                              ((Character)__instance).IsStaggering()
+                              __instance.IsStaggering()
                     ? ("guard broken", "guard_broken")
                     : guard.Timed
                     ? (attacker.m_staggerWhenBlocked

@@ -598,7 +598,7 @@ internal static class Tactics
     /// scales the AI values for one update and the postfix restores them, restoring a value only
     /// while it still equals what the prefix wrote, so a change made meanwhile is kept.
     /// </summary>
-    [HarmonyPatch(typeof(MonsterAI), nameof(MonsterAI.UpdateAI)), HarmonyAfter("treextr.pathofvalheiman", "kajetan.valheim.wiresai")]
+    [HarmonyPatch(typeof(MonsterAI), nameof(MonsterAI.UpdateAI)), HarmonyAfter(Plugin.Pov, Plugin.Wires)]
     internal static class AiUpdate
     {
         private static void Prefix(MonsterAI __instance, Character ___m_character, out Scope __state)
@@ -641,7 +641,7 @@ internal static class Tactics
     /// untouched, attacks on invalid targets are cancelled, specials from Fire pass, and regular
     /// attacks are held back while a manoeuvre is active.
     /// </summary>
-    [HarmonyPatch(typeof(MonsterAI), "DoAttack"), HarmonyAfter("treextr.pathofvalheiman", "kajetan.valheim.wiresai")]
+    [HarmonyPatch(typeof(MonsterAI), "DoAttack"), HarmonyAfter(Plugin.Pov, Plugin.Wires)]
     internal static class MonsterAttack
     {
         private static bool Prefix(Character target, bool isFriend, Character ___m_character, out State __state)
@@ -775,7 +775,7 @@ internal static class Tactics
     /// While the character is attacking and its CryUntil lies ahead, its owner raises animator
     /// speed by a factor of 1 + 0.2 × Cry.Amount, so 1.0 becomes 1.2 at amount 1.
     /// </summary>
-    [HarmonyPatch(typeof(CharacterAnimEvent), nameof(CharacterAnimEvent.CustomFixedUpdate)), HarmonyAfter("treextr.pathofvalheiman", "kajetan.valheim.wiresai")]
+    [HarmonyPatch(typeof(CharacterAnimEvent), nameof(CharacterAnimEvent.CustomFixedUpdate)), HarmonyAfter(Plugin.Pov, Plugin.Wires)]
     internal static class CryAnimation
     {
         private static readonly ConditionalWeakTable<CharacterAnimEvent, Applied> Speeds = new();

@@ -361,7 +361,7 @@ internal static class Tactics
         zdo.Set(MoveUntil, until);
         zdo.Set(MoveTarget, target.GetZDOID());
         zdo.Set(MoveKey, (int)move);
-        if (Plugin.Instance.Trace.Value) Plugin.Instance.Decision(state.Actor, reason);
+        Config.Decision(state.Actor, reason);
     }
 
     /// <summary>

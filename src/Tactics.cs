@@ -33,12 +33,12 @@ internal static class Tactics
     private static readonly AccessTools.FieldRef<Character, Vector3> LookDirection = AccessTools.FieldRefAccess<Character, Vector3>("m_lookDir");
     private static readonly AccessTools.FieldRef<Humanoid, bool> Secondary = AccessTools.FieldRefAccess<Humanoid, bool>("m_currentAttackIsSecondary");
     private static readonly AccessTools.FieldRef<BaseAI, float> HurtAge = AccessTools.FieldRefAccess<BaseAI, float>("m_timeSinceHurt");
-    private static readonly AccessTools.FieldRef<Humanoid, float> DamageDraw = AccessTools.FieldRefAccess<Humanoid, float>("m_attackDrawTime");
+    private static readonly AccessTools.FieldRef<Humanoid, float> DamageDraw = AccessTools.FieldRefAccess<Humanoid, float>("m_attackDamageDraw");
+    private static readonly Func<BaseAI, Vector3, bool> HavePath = AccessTools.MethodDelegate<Func<BaseAI, Vector3, bool>>(AccessTools.DeclaredMethod(typeof(BaseAI), "HavePath"));
     /// <summary>
     /// Fire calls DoAttack through this delegate, so those calls also pass through the
     /// MonsterAttack patch further down.
     /// </summary>
-    private static readonly Func<BaseAI, Vector3, bool> HavePath = AccessTools.MethodDelegate<Func<BaseAI, Vector3, bool>>(AccessTools.DeclaredMethod(typeof(BaseAI), "HavePath"));
     private static readonly Func<MonsterAI, Character, bool, bool> DoAttack = AccessTools.MethodDelegate<Func<MonsterAI, Character, bool, bool>>(AccessTools.DeclaredMethod(typeof(MonsterAI), "DoAttack"));
     private static readonly Action<MonsterAI, Character> SetTarget = AccessTools.MethodDelegate<Action<MonsterAI, Character>>(AccessTools.DeclaredMethod(typeof(MonsterAI), "SetTarget"));
 

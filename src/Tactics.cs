@@ -33,7 +33,7 @@ internal static class Tactics
     private static readonly AccessTools.FieldRef<Character, Vector3> LookDirection = AccessTools.FieldRefAccess<Character, Vector3>("m_lookDir");
     private static readonly AccessTools.FieldRef<Humanoid, bool> Secondary = AccessTools.FieldRefAccess<Humanoid, bool>("m_currentAttackIsSecondary");
     private static readonly AccessTools.FieldRef<BaseAI, float> HurtAge = AccessTools.FieldRefAccess<BaseAI, float>("m_timeSinceHurt");
-    private static readonly AccessTools.FieldRef<Humanoid, float> DamageDraw = AccessTools.FieldRefAccess<Humanoid, float>("m_attackDamageDraw");
+    private static readonly AccessTools.FieldRef<Humanoid, float> DrawTime = AccessTools.FieldRefAccess<Humanoid, float>("m_attackDrawTime");
     private static readonly Func<BaseAI, Vector3, bool> HavePath = AccessTools.MethodDelegate<Func<BaseAI, Vector3, bool>>(AccessTools.DeclaredMethod(typeof(BaseAI), "HavePath"));
     /// <summary>
     /// Fire calls DoAttack through this delegate, so those calls also pass through the
@@ -723,7 +723,7 @@ internal static class Tactics
         {
             // The owning player publishes kind 1 once the draw time exceeds 0.12 and 0 otherwise;
             // the dodge config gates it so no aim data is written while dodging is off.
-            if (Config.Enabled.Value && Config.Dodge.Amount > 0f && __instance.IsOwner()) UpdateAim(__instance, DamageDraw(__instance) > 0.12f ? 1 : 0);
+            if (Config.Enabled.Value && Config.Dodge.Amount > 0f && __instance.IsOwner()) UpdateAim(__instance, DrawTime(__instance) > 0.12f ? 1 : 0);
         }
     }
 

@@ -414,13 +414,13 @@ internal static class Tactics
             if (item != null && IsMelee(item.m_shared.m_attack) && Ready(state, item) && targetDir.magnitude <= item.m_shared.m_aiAttackRange + target.GetRadius()
                 && Vector3.Dot(actor.transform.forward, targetDir.normalized) > 0.85f && Fire(state, target, move == Move.FeintStrike ? Special.Feint : Special.Lunge)) return false;
         }
-        var safe = dir.normalized;
+        var heading = dir.normalized;
         // Stops steering when there is no direction or a world obstacle lies within 0.85 m at knee
         // height.
-        if (safe == Vector3.zero || Physics.Raycast(actorPosition + Vector3.up * 0.45f, safe, 0.85f, WorldMask, QueryTriggerInteraction.Ignore)) return false;
+        if (heading == Vector3.zero || Physics.Raycast(actorPosition + Vector3.up * 0.45f, heading, 0.85f, WorldMask, QueryTriggerInteraction.Ignore)) return false;
         // A dodge looks along its sidestep; every other move keeps facing the target.
-        actor.SetLookDir(move == Move.Dodge ? safe : targetDir);
-        actor.SetMoveDir(safe);
+        actor.SetLookDir(move == Move.Dodge ? heading : targetDir);
+        actor.SetMoveDir(heading);
         // Stalking walks quietly; every other move runs.
         actor.SetRun(move != Move.Stalk);
         return true;
